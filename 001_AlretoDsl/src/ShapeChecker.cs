@@ -46,7 +46,7 @@ internal sealed class ShapeChecker
         {
             // Integer hyper-parameters act as symbolic dimensions named after themselves inside
             // their own body. Other types are scalars with no known dimension.
-            scope.Parameters[parameter.Name] = parameter.Type == HyperParameterType.Int
+            scope.Parameters[parameter.Name] = parameter.Type == ScalarType.Int
                 ? ShapeDim.Named(parameter.Name) : null;
         }
 
@@ -171,7 +171,7 @@ internal sealed class ShapeChecker
     {
         // A residual '+' requires both operands to be tensor values of equal shape. Scalars are
         // rejected by EvaluateValue, unlike with '*'.
-        if (binary.Operator == BinaryOperator.Residual)
+        if (binary.Operator == BinaryOperator.Add)
         {
             var left = EvaluateValue(binary.Left, scope);
             var right = EvaluateValue(binary.Right, scope);
@@ -557,7 +557,7 @@ internal sealed class ShapeChecker
     }
 
     private static ShapeDim? DefaultDim(HyperParameter parameter)
-        => parameter is { Type: HyperParameterType.Int, Default: LiteralExpr { Value: long value } }
+        => parameter is { Type: ScalarType.Int, Default: LiteralExpr { Value: long value } }
             ? ShapeDim.Constant(value)
             : null;
 
