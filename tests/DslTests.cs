@@ -216,6 +216,26 @@ public class DslTests
     }
 
     [Fact]
+    public void AFeedForwardBodyOffTheArchetypeLowersAsAGeneralTreeOrIsRefused()
+    {
+        static string Lower(string body)
+        {
+            var unit = ModuleDsl.Parse("module P(d: int, hidden: int, e: int, p: float) {\n in x : [.., d]\n out : [.., e]\n" + body + "\n}");
+            return ModuleLowering.LowerToCSharp(unit, ModuleDsl.Check(unit), "Demo");
+        }
+
+        var widened = Lower(" out = x |> Linear(hidden) |> GELU |> Dropout(p) |> Linear(e)");
+        Assert.DoesNotContain("Alreto.NN.FeedForward", widened);
+        Assert.Contains("new global::Alreto.NN.Linear(e, ", widened);
+
+        var literal = Lower(" out = x |> Linear(256) |> GELU |> Dropout(p) |> Linear(e)");
+        Assert.Contains("new global::Alreto.NN.Linear(256, ", literal);
+
+        var gated = Assert.Throws<LoweringException>(() => Lower(" let h = (x |> Linear(hidden) |> SiLU) * (x |> Linear(hidden))\n out = h |> Dropout(p) |> Linear(e)"));
+        Assert.Contains("elementwise product", gated.Message);
+    }
+
+    [Fact]
     public void LoweringRefusesAUnitThatFailedItsCheck()
     {
         var unit = ModuleDsl.Parse("module A(d: int) {\n in x : [n, d]\n out : [n, d]\n out = x |> Nope\n}");

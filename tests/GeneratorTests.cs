@@ -26,14 +26,16 @@ public class GeneratorTests
         var (compilation, diagnostics) = Run(
             new Source("/p/models.mdl", DslTests.Source),
             new Source("/p/Speech/speaker.mdl", Speaker),
-            new Source("/p/extra.txt", Scaled, OptIn: true));
+            new Source("/p/extra.txt", Scaled, OptIn: true),
+            new Source("/p/my-models/2d/speaker.mdl", Speaker));
 
         Assert.Empty(diagnostics);
         Assert.Empty(compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error));
-        foreach (var name in new[] { "App.FeedForward", "App.CausalBlock", "App.CausalLM", "App.Gate", "App.Speech.MelSpeaker", "App.Scaled" })
+        foreach (var name in new[] { "App.FeedForward", "App.CausalBlock", "App.CausalLM", "App.Gate", "App.Speech.MelSpeaker", "App.Scaled", "App.my_models._2d.MelSpeaker" })
         {
             Assert.NotNull(compilation.GetTypeByMetadataName(name));
         }
+
     }
 
     [Fact]

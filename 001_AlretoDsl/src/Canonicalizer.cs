@@ -151,7 +151,7 @@ internal static class Canonicalizer
                 // b)".
                 if (concat.Axis != 0)
                 {
-                    builder.Append(" axis:").Append(concat.Axis);
+                    builder.Append(" axis:").Append(concat.Axis.ToString(CultureInfo.InvariantCulture));
                 }
 
                 foreach (Expr item in concat.Items)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.Diagnostics;
 using Microsoft.CodeAnalysis.Text;
 
@@ -207,7 +208,7 @@ public sealed class ModuleDslGenerator : IIncrementalGenerator
 
         if (folders.Length > 0)
         {
-            var sub = string.Join(".", folders);
+            var sub = string.Join(".", folders.Select(NamespaceParts));
             nameSpace = nameSpace.Length > 0 ? nameSpace + "." + sub : sub;
             relative = string.Join("/", folders) + "/" + stem;
         }
@@ -224,6 +225,18 @@ public sealed class ModuleDslGenerator : IIncrementalGenerator
         // gives "App.a.b" and "a/b/x.g.cs".
         return (nameSpace, relative + ".g.cs");
     }
+
+    /// <summary>
+    /// A folder name as namespace parts: each dot-separated part becomes a C# identifier, with any
+    /// character an identifier cannot hold turned into '_', a '_' before a leading digit or in an
+    /// empty part, and '@' before a keyword. Example: "my-models" gives "my_models", "2d" "_2d".
+    /// </summary>
+    private static string NamespaceParts(string folder) => string.Join(".", folder.Split('.').Select(part =>
+    {
+        var name = new string(part.Select(c => char.IsLetterOrDigit(c) || c == '_' ? c : '_').ToArray());
+        return name.Length == 0 || char.IsDigit(name[0]) ? "_" + name
+            : SyntaxFacts.GetKeywordKind(name) != SyntaxKind.None ? "@" + name : name;
+    }));
 
     /// <summary>
     /// The folder of <paramref name="path"/> relative to the project root.

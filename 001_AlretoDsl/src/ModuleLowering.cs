@@ -106,10 +106,10 @@ public static class ModuleLowering
 
         if (IsFeedForwardArchetype(declaration))
         {
-            // No try-and-fall-back is needed here, because IsFeedForwardArchetype has already
-            // checked the four-stage shape. LowerFeedForward can still throw when an argument is
-            // not a declared parameter, and that error reaches the caller.
-            return LowerFeedForward(declaration);
+            // IsFeedForwardArchetype checks only the four-stage shape. LowerFeedForward still
+            // misses when a width is not a declared parameter, the output width is not the input's,
+            // or the activation has no canonical module, and such a body lowers as a general tree.
+            return TryArchetype(() => LowerFeedForward(declaration)) ?? LowerGeneral(declaration, byName);
         }
 
         // Only a body that is neither a model, an attention block nor an exact feed-forward chain
@@ -186,6 +186,11 @@ public static class ModuleLowering
             ?? throw new LoweringException($"module '{declaration.Name}' has no Linear projection to lower as a feed-forward network.");
         var innerParam = ParamArgument(declaration, innerCall, 0, "Linear inner width");
         var dropoutParam = DropoutParam(declaration);
+        // The canonical FeedForward projects back to its input width, so the final Linear must too.
+        if (!string.Equals(ParamArgument(declaration, (CallExpr)stages[3], 0, "Linear output width"), featureParam, StringComparison.Ordinal))
+        {
+            throw new LoweringException($"module '{declaration.Name}' projects to a width other than its input width '{featureParam}'.");
+        }
 
         // With ReLU, the short EmittedModule form passes just the three widths. This relies on the
         // canonical FeedForward's default activation.
@@ -271,6 +276,12 @@ public static class ModuleLowering
         if (!string.Equals(gateParam, upParam, StringComparison.Ordinal))
         {
             throw new LoweringException($"module '{declaration.Name}' gates a width '{gateParam}' projection against a width '{upParam}' projection.");
+        }
+
+        // SwiGLU projects back to its input width, so the down Linear must too.
+        if (!string.Equals(ParamArgument(declaration, lastStage, 0, "down width"), InputFeatureParam(declaration), StringComparison.Ordinal))
+        {
+            throw new LoweringException($"module '{declaration.Name}' projects down to a width other than its input width.");
         }
 
         var droppedParam = ParamArgument(declaration, droppedCall, 0, "dropout");

@@ -13,6 +13,7 @@ internal sealed class Parser
     private readonly IReadOnlyList<Token> tokens;
     private readonly List<DslParseException> errors;
     private int index;
+    private int openStacks; // stacked-block braces opened and not yet closed
 
     private Parser(IReadOnlyList<Token> tokens, List<DslParseException> errors)
     {
@@ -520,8 +521,10 @@ internal sealed class Parser
         var count = ParseExpr();
         Expect(TokenKind.RightParen, "Expected ')' after the stack count.");
         Expect(TokenKind.LeftBrace, "Expected '{' to open the stacked block.");
+        openStacks++;
         var body = ParseExpr();
         var closeToken = Expect(TokenKind.RightBrace, "Expected '}' to close the stacked block.");
+        openStacks--;
         return new StackExpr(count, body, SourceSpan.Enclose(stackToken.Span, closeToken.Span));
     }
 
@@ -614,10 +617,15 @@ internal sealed class Parser
     private void SynchronizeInBody()
     {
         // Skip to the next body item or the body-closing brace, without consuming it:
-        // a skipped closing brace would swallow the next declaration's header.
-        while (!Check(TokenKind.EndOfFile) && !Check(TokenKind.RightBrace) && !Check(TokenKind.In) && !Check(TokenKind.Out) && !Check(TokenKind.Let) && !Check(TokenKind.Module) && !Check(TokenKind.Model))
+        // a skipped closing brace would swallow the next declaration's header. The braces of
+        // stacked blocks, including one the error left open, are skipped in pairs.
+        var depth = openStacks;
+        while (!Check(TokenKind.EndOfFile) && !(Check(TokenKind.RightBrace) && depth == 0) && !Check(TokenKind.In) && !Check(TokenKind.Out) && !Check(TokenKind.Let) && !Check(TokenKind.Module) && !Check(TokenKind.Model))
         {
+            depth += Check(TokenKind.LeftBrace) ? 1 : Check(TokenKind.RightBrace) ? -1 : 0;
             Advance();
         }
+
+        openStacks = 0;
     }
 }

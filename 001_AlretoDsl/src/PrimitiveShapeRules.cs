@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Alreto.Dsl;
@@ -369,9 +370,10 @@ public sealed class PrimitiveShapeRules
             return length;
         }
 
-        // The symbol's text is only a label for a new, distinct dimension. It is not a quotient
-        // the checker evaluates.
-        return ShapeDim.Named($"({length}/{stride})");
+        // The symbol's text is only a label for a new dimension, not a quotient the checker
+        // evaluates. It spells out the whole length formula, so only equal lengths share it.
+        var offset = (2 * padding) - (dilation * (kernel - 1)) - 1;
+        return ShapeDim.Named($"(({length}{offset.ToString("+0;-0;''", CultureInfo.InvariantCulture)})/{stride}+1)");
     }
 
     private static ShapeDim TransposedLength(ShapeDim length, long kernel, long stride, long padding, long outputPadding, long dilation)
@@ -412,9 +414,10 @@ public sealed class PrimitiveShapeRules
             return length;
         }
 
-        // As with Conv1d, this is a fresh opaque symbol, not an expression that is ever
-        // simplified.
-        return ShapeDim.Named($"({length}*{stride})");
+        // As with Conv1d, this is an opaque symbol, not an expression that is ever simplified; it
+        // spells out the whole length formula, so only equal lengths share it.
+        var offset = outputPadding + 1 - stride - (2 * padding) + (dilation * (kernel - 1));
+        return ShapeDim.Named($"({length}*{stride}{offset.ToString("+0;-0;''", CultureInfo.InvariantCulture)})");
     }
 
     private static ShapeDim DimArgument(string name, IReadOnlyList<ShapeDim?> arguments, int index, string role)

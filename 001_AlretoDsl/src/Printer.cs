@@ -187,7 +187,7 @@ internal static class Printer
                 // axis print the same way.
                 if (concat.Axis != 0)
                 {
-                    builder.Append("axis: ").Append(concat.Axis).Append(", ");
+                    builder.Append("axis: ").Append(concat.Axis.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(", ");
                 }
 
                 for (var index = 0; index < concat.Items.Count; index++)
