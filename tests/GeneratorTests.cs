@@ -36,6 +36,12 @@ public class GeneratorTests
             Assert.NotNull(compilation.GetTypeByMetadataName(name));
         }
 
+        using var image = new MemoryStream();
+        Assert.True(compilation.Emit(image).Success);
+        var block = (Alreto.NN.Module)Activator.CreateInstance(
+            System.Reflection.Assembly.Load(image.ToArray()).GetType("App.CausalBlock")!, 32, 4, 64, 0.1, null, null)!;
+        Assert.Equal("CausalDecoderLayer", block.ToSpec().TypeName);
+        Assert.Equal("CausalDecoderLayer", new Alreto.Models.Dsl.CausalBlock(32, 4, 64).ToSpec().TypeName);
     }
 
     [Fact]

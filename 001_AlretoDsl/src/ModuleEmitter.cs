@@ -22,14 +22,14 @@ internal static class ModuleEmitter
                 builder.Append('\n');
             }
 
-            EmitModule(builder, plan.Modules[index]);
+            EmitModule(builder, plan.Modules[index], namespaceName);
         }
 
         builder.Append("}\n");
         return builder.ToString();
     }
 
-    private static void EmitModule(StringBuilder builder, EmittedModule module)
+    private static void EmitModule(StringBuilder builder, EmittedModule module, string namespaceName)
     {
         builder.Append("    /// <summary>").Append(Escape(module.Summary)).Append("</summary>\n");
         builder.Append("    public sealed class ").Append(module.Name).Append(" : global::Alreto.NN.Module\n    {\n");
@@ -37,7 +37,7 @@ internal static class ModuleEmitter
 
         builder.Append("        static ").Append(module.Name).Append("()\n        {\n");
         builder.Append("            global::Alreto.NN.ModuleRegistry.Register(\n");
-        builder.Append("                ").Append(Literal(module.Name)).Append(",\n");
+        builder.Append("                ").Append(Literal(namespaceName + "." + module.Name)).Append(",\n");
         builder.Append("                static _ => throw new global::System.NotSupportedException(")
             .Append(Literal("The DSL-generated module '" + module.Name + "' builds from its typed constructor, not from a spec."))
             .Append("),\n");

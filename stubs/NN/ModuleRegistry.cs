@@ -5,22 +5,29 @@ using System.Runtime.CompilerServices;
 namespace Alreto.NN;
 
 /// <summary>
-/// Where module types register how they serialize. Several types may register one name (two
-/// generated classes in different namespaces, or a generated class named like a framework
-/// module), so a spec function is kept under the type that wrote it, not under the name.
-/// Nothing in this project reads a spec back, so the stand-in keeps no from-spec factory.
+/// Where module types register how they serialize. A name belongs to the one type that registered
+/// it first; another type that registers it is refused. A spec function is kept under the type
+/// that wrote it. Nothing in this project reads a spec back, so the stand-in keeps no from-spec
+/// factory.
 /// </summary>
 public static class ModuleRegistry
 {
     private static readonly ConcurrentDictionary<Type, Func<Module, ModuleSpec>> SpecFunctions = new();
+    private static readonly ConcurrentDictionary<string, Type> Owners = new();
 
-    /// <summary>Registers the spec functions of the type whose code wrote <paramref name="toSpec"/>.</summary>
+    /// <summary>Registers <paramref name="name"/> and the spec functions of the type whose code wrote <paramref name="toSpec"/>.</summary>
     public static void Register(string name, Func<ModuleSpec, Module> fromSpec, Func<Module, ModuleSpec> toSpec)
     {
         ArgumentException.ThrowIfNullOrEmpty(name);
         ArgumentNullException.ThrowIfNull(fromSpec);
         ArgumentNullException.ThrowIfNull(toSpec);
-        SpecFunctions[OwnerOf(toSpec.Method.DeclaringType!)] = toSpec;
+        var owner = OwnerOf(toSpec.Method.DeclaringType!);
+        if (Owners.GetOrAdd(name, owner) != owner)
+        {
+            throw new InvalidOperationException($"The module name '{name}' is already registered by {Owners[name]}.");
+        }
+
+        SpecFunctions[owner] = toSpec;
     }
 
     /// <summary>The spec function registered for exactly <paramref name="type"/>, if any.</summary>

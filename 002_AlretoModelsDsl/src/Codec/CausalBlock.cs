@@ -24,7 +24,7 @@ namespace Alreto.Models.Dsl.Codec
         {
             // The factory always throws, so this block is built only through its constructor. It
             // serialises as the inner layer's spec.
-            ModuleRegistry.Register("CausalBlock",
+            ModuleRegistry.Register("Alreto.Models.Dsl.Codec.CausalBlock",
                 _ => throw new NotSupportedException("The DSL-generated module 'CausalBlock' builds from its typed constructor, not from a spec."),
                 m => ((CausalBlock)m).__inner.ToSpec());
         }

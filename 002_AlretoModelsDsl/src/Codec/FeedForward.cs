@@ -24,7 +24,7 @@ namespace Alreto.Models.Dsl.Codec
         {
             // The factory always throws, so building from a spec is refused. Saving writes the
             // inner kernel's spec.
-            ModuleRegistry.Register("FeedForward",
+            ModuleRegistry.Register("Alreto.Models.Dsl.Codec.FeedForward",
                 _ => throw new NotSupportedException("The DSL-generated module 'FeedForward' builds from its typed constructor, not from a spec."),
                 m => ((FeedForward)m).__inner.ToSpec());
         }
