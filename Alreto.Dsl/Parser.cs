@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Recursive-descent parser for the DSL:
 /// a declaration is a header, then a brace-delimited body of items in any order.
-/// Expression precedence (<c>|</c>, then <c>+</c>, then <c>*</c>, then postfix call)
+/// Expression precedence (<c>|&gt;</c>, then <c>+</c>, then <c>*</c>, then postfix call)
 /// is encoded in the recursive descent.
 /// </summary>
 internal sealed class Parser
@@ -129,9 +129,9 @@ internal sealed class Parser
             }
         }
 
-        // Any body error, not only a missing brace, suppresses the missing-'out' reports, so a
-        // body broken before its 'out' items gets no extra messages for them.
-        var missingClose = errors.Count > errorsBefore;
+        // Any body error suppresses the missing-'out' reports, so a body broken before its 'out'
+        // items gets no extra messages for them.
+        var bodyReportedErrors = errors.Count > errorsBefore;
         var closeToken = Current;
         if (Check(TokenKind.RightBrace))
         {
@@ -145,7 +145,7 @@ internal sealed class Parser
 
         if (output == null)
         {
-            if (!missingClose)
+            if (!bodyReportedErrors)
             {
                 // Errors already reported in the body account for the missing item.
                 Report(closeToken, "Declaration '" + name + "' is missing its 'out : [...]' shape.");
@@ -158,7 +158,7 @@ internal sealed class Parser
 
         if (result == null)
         {
-            if (!missingClose)
+            if (!bodyReportedErrors)
             {
                 Report(closeToken, "Declaration '" + name + "' is missing its 'out = ...' result.");
             }
@@ -354,7 +354,7 @@ internal sealed class Parser
     }
 
     /// <summary>
-    /// Lowest precedence: 'a + b | c' parses as '(a + b) | c'. All three binary levels associate to
+    /// Lowest precedence: 'a + b |> c' parses as '(a + b) |> c'. All three binary levels associate to
     /// the left.
     /// </summary>
     private Expr ParsePipe()
@@ -421,7 +421,7 @@ internal sealed class Parser
         }
 
         var close = Expect(TokenKind.RightParen, "Expected ')' to close the argument list.");
-        return ((IReadOnlyList<Expr>)arguments, close);
+        return (arguments, close);
     }
 
     private Expr ParsePrimary()
