@@ -218,8 +218,6 @@ public static class ModuleLowering
         // SiLU is the gated constructor's own default activation, so it lowers without one; any other
         // activation lowers through the trailing argument the composite exposes.
         var trailing = new List<string> { featureParam, roles.FeedForwardDim, roles.Dropout, DtypeArg, "device" };
-        // SiLU is the gated constructor's own default activation, so passing it again would be
-        // redundant.
         if (!string.Equals(roles.Activation, "SiLU", StringComparison.Ordinal))
         {
             trailing.Add(ActivationArgument(declaration, roles.Activation));
@@ -461,7 +459,7 @@ public static class ModuleLowering
         var attentionCall = AttentionNames.Select(name => FindCall(block, name))
             .FirstOrDefault(call => call is not null)
             ?? throw new LoweringException($"block '{block.Name}' has no self-attention to lower.");
-        var headsIndex = ParamIndex(block, ParamArgument(block, attentionCall!, 0, "attention heads"));
+        var headsIndex = ParamIndex(block, ParamArgument(block, attentionCall, 0, "attention heads"));
 
         var feedForwardCall = FindCall(block, "FeedForward")
             ?? throw new LoweringException($"block '{block.Name}' has no FeedForward network to lower.");
@@ -906,8 +904,7 @@ public static class ModuleLowering
         foreach (var candidate in references)
         {
             var dependencies = RefsOf(context.Bindings[candidate], context);
-            var fromEveryBranch = references.All(name => name == candidate || dependencies.Contains(name));
-            if (fromEveryBranch)
+            if (references.All(name => name == candidate || dependencies.Contains(name)))
             {
                 return candidate;
             }
@@ -1001,10 +998,10 @@ public static class ModuleLowering
     {
         switch (expression)
         {
-            case ExternExpr extern_:
+            case ExternExpr externExpr:
                 // A module left open to link: a bare descriptor of the declared name. Its width is the
                 // inherited one.
-                return new Lowered(CompositeNode.Leaf(extern_.Name), inFeature);
+                return new Lowered(CompositeNode.Leaf(externExpr.Name), inFeature);
             case NameExpr { Name: var name }:
                 return LowerPrimitive(name, [], inFeature, context);
             case CallExpr { Callee: NameExpr { Name: var callee }, Arguments: var arguments }:
