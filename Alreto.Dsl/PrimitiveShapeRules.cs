@@ -304,7 +304,7 @@ public sealed class PrimitiveShapeRules
         {
             throw new ShapeInferenceException(
                 DslDiagnosticId.HyperparameterArgument,
-                $"AdaptiveAvgPool1d requires a positive outputSize.");
+                "AdaptiveAvgPool1d requires a positive outputSize.");
         }
 
         axes[^1] = ShapeDim.Constant(outputSize);

@@ -9,7 +9,7 @@ namespace Alreto.Dsl;
 /// </summary>
 /// <remarks>
 /// <para>
-/// Every namespace, shape, expression, and pipeline has exactly one
+/// Every declaration, shape, expression, and pipeline has exactly one
 /// canonical spelling, independent of how the source was spelled. Comments are
 /// trivia of the lexical pass and do not appear here.
 /// </para>

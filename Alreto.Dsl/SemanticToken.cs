@@ -1,5 +1,3 @@
-using Alreto.Dsl;
-
 namespace Alreto.Dsl;
 
 /// <summary>

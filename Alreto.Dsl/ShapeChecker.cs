@@ -413,10 +413,7 @@ internal sealed class ShapeChecker
 
         // An open input stays open after its leading axes are split off, so the '..' of the output
         // reproduces that openness.
-        var stillOpen = actual.HasLeadingAxes;
-        var leading = new List<ShapeDim>();
-        leading.AddRange(actual.Dimensions.Take(leadingCount));
-        return new InferredShape(stillOpen, leading);
+        return new InferredShape(actual.HasLeadingAxes, actual.Dimensions.Take(leadingCount).ToList());
     }
 
     private static void MatchDim(string owner, PatternDim pattern, ShapeDim actual, Dictionary<string, ShapeDim> bindings)
