@@ -38,7 +38,7 @@ namespace Alreto.Models.Dsl
         /// </summary>
         public DurationModel(int dim, int hidden, int layers, double dropout = 0.1, Dtype? dtype = null, Device? device = null)
         {
-            __inner = RegisterModule<NN.Sequential>("inner", new NN.Sequential(new NN.Module[] { new NN.Sequential(Enumerable.Range(0, (int)layers).Select(__layer => new DurationBlock(dim, hidden, dropout, dtype, device)).ToArray()), new NN.LayerNorm(new long[] { dim }, 1e-05, dtype ?? Dtype.Default, device), new NN.Linear(1, dtype ?? Dtype.Default, true, device) }));
+            __inner = RegisterModule<NN.Sequential>("inner", new NN.Sequential(new NN.Module[] { new NN.Sequential(Enumerable.Range(0, layers).Select(__layer => new DurationBlock(dim, hidden, dropout, dtype, device)).ToArray()), new NN.LayerNorm(new long[] { dim }, 1e-05, dtype ?? Dtype.Default, device), new NN.Linear(1, dtype ?? Dtype.Default, true, device) }));
         }
         /// <summary>
         /// The output's last axis is always 1, as set by the head.

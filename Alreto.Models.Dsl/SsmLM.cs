@@ -38,7 +38,7 @@ namespace Alreto.Models.Dsl
         /// </summary>
         public SsmLM(int vocab, int dim, int state, int kernel, int expand, int layers, Dtype? dtype = null, Device? device = null)
         {
-            __inner = RegisterModule<NN.Sequential>("inner", new NN.Sequential(new NN.Module[] { new NN.Embedding(vocab, dim, dtype ?? Dtype.Default, device), new NN.Sequential(Enumerable.Range(0, (int)layers).Select(__layer => new SsmBlock(dim, state, kernel, expand, dtype, device)).ToArray()), new NN.LayerNorm(new long[] { dim }, 1e-05, dtype ?? Dtype.Default, device), new NN.Linear(vocab, dtype ?? Dtype.Default, true, device) }));
+            __inner = RegisterModule<NN.Sequential>("inner", new NN.Sequential(new NN.Module[] { new NN.Embedding(vocab, dim, dtype ?? Dtype.Default, device), new NN.Sequential(Enumerable.Range(0, layers).Select(__layer => new SsmBlock(dim, state, kernel, expand, dtype, device)).ToArray()), new NN.LayerNorm(new long[] { dim }, 1e-05, dtype ?? Dtype.Default, device), new NN.Linear(vocab, dtype ?? Dtype.Default, true, device) }));
         }
         /// <summary>
         /// The output is per-token logits of width vocab, as produced by the inner Sequential.
