@@ -2,7 +2,7 @@ using Alreto.Dsl;
 
 namespace Alreto.Tests;
 
-/// <summary>Jobs 1 to 8: the DSL library through its public entry points.</summary>
+/// <summary>The DSL library through its public entry points.</summary>
 public class DslTests
 {
     internal const string Source = """

@@ -7,7 +7,7 @@ using Microsoft.CodeAnalysis.Text;
 
 namespace Alreto.Tests;
 
-/// <summary>Job 9: <see cref="ModuleDslGenerator"/> driven the way the C# compiler drives it.</summary>
+/// <summary><see cref="ModuleDslGenerator"/> driven the way the C# compiler drives it.</summary>
 public class GeneratorTests
 {
     private const string Speaker = """

@@ -4,7 +4,7 @@ using Alreto.NN;
 
 namespace Alreto.Tests;
 
-/// <summary>Jobs 10 to 16: the generated model classes of Alreto.Models.Dsl.</summary>
+/// <summary>The generated model classes of Alreto.Models.Dsl.</summary>
 public class ModelsTests
 {
     [Fact]
